@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Weltetor.Wildcat.Domain.Abstractions.MessageQueue;
 using Weltetor.Wildcat.Domain.Abstractions.MessageQueue.Clients;
 using Weltetor.Wildcat.Domain.Abstractions.Services.Cache.CacheDatabase;
-using Weltetor.Wildcat.MessageQueue.Services.Schedulers;
 
 namespace Weltetor.Wildcat.MessageQueue.MessageQueueMigrations;
 

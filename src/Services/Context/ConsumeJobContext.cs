@@ -5,7 +5,6 @@ using Weltetor.Wildcat.Domain.Abstractions.Infrastructure.BackgroundWorkers;
 using Weltetor.Wildcat.Domain.Abstractions.Infrastructure.BackgroundWorkers.Attributes;
 using Weltetor.Wildcat.Domain.Abstractions.MessageQueue;
 using Weltetor.Wildcat.Domain.Abstractions.MessageQueue.Clients;
-using Weltetor.Wildcat.MessageQueue.Services.Schedulers;
 using Newtonsoft.Json;
 
 namespace Weltetor.Wildcat.MessageQueue.Services.Context;
