@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq.Expressions;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
 using Weltetor.Wildcat.Domain.Abstractions.Infrastructure.BackgroundWorkers;
@@ -96,22 +97,27 @@ public class InMemoryCacheDatabase : ICacheDatabase
 }
 
 /// <summary>
-/// Runs each job on the thread pool; a failed job is logged.
+/// Runs each job on the thread pool. As a job store would, it keeps the call as its method and
+/// argument values, and resolves the service that runs it anew, in a scope of its own, when the job
+/// runs; a failed job is logged.
 /// </summary>
-public class InProcessBackgroundWorker(ILogger logger) : IBackgroundWorker
+public class InProcessBackgroundWorker(IServiceProvider serviceProvider, ILogger logger) : IBackgroundWorker
 {
     public void Enqueue(Expression<Func<Task>> job)
     {
-        var run = job.Compile();
+        var call = (MethodCallExpression)job.Body;
+        var arguments = call.Arguments.Select(i => Expression.Lambda(i).Compile().DynamicInvoke()).ToArray();
         _ = Task.Run(async () =>
         {
             try
             {
-                await run();
+                using var scope = serviceProvider.CreateScope();
+                var target = call.Object == null ? null : scope.ServiceProvider.GetRequiredService(call.Object.Type);
+                await (Task)call.Method.Invoke(target, arguments)!;
             }
             catch (Exception e)
             {
-                logger.Error(e, "Background job failed");
+                logger.Error(e, "Background job {Job} failed", call.Method.Name);
             }
         });
     }
