@@ -4,6 +4,8 @@ using Confluent.Kafka;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
+using Newtonsoft.Json;
+using Weltetor.Wildcat.Backend.MessageQueue;
 using Weltetor.Wildcat.Backend.Services;
 using Weltetor.Wildcat.Domain.Abstractions.Dtos;
 using Weltetor.Wildcat.Domain.Abstractions.Exceptions;
@@ -267,5 +269,15 @@ public class ProgramTests(ProgramFixture program) : IClassFixture<ProgramFixture
         Assert.True(await service.CheckIsBackground(envelope, none));
         await service.BlockTypeUntil(nameof(Order), DateTime.UtcNow.AddMinutes(-1), none);
         Assert.False(await service.CheckIsBackground(envelope, none));
+    }
+
+    [Fact]
+    public async Task The_program_handles_an_envelope_by_reading_its_data_and_throws_for_malformed_data()
+    {
+        var service = new ProgramConsumerService(Serilog.Core.Logger.None);
+        var envelope = new Envelope("orders", "", EventTypes.MessageQueueMigrationHistory, new[] { new Order { OrderId = 3 } }, null, null, DateTime.UtcNow);
+
+        Assert.True(await service.Handle(envelope, CancellationToken.None));
+        await Assert.ThrowsAnyAsync<JsonException>(() => service.Handle(new Envelope("", new MessagePayload { Value = "not json" }), CancellationToken.None));
     }
 }
