@@ -34,7 +34,6 @@ public sealed partial class Broker : IDisposable
         [19] = (0, 4),  // CreateTopics
         [20] = (0, 3),  // DeleteTopics
         [32] = (0, 3),  // DescribeConfigs
-        [33] = (0, 1),  // AlterConfigs
         [37] = (0, 1),  // CreatePartitions
         [44] = (0, 0),  // IncrementalAlterConfigs
     };
@@ -207,9 +206,8 @@ public sealed partial class Broker : IDisposable
             case 19: CreateTopics(v, r, w); break;
             case 20: DeleteTopics(v, r, w); break;
             case 32: DescribeConfigs(v, r, w); break;
-            case 33: AlterConfigs(v, r, w, incremental: false); break;
             case 37: CreatePartitions(v, r, w); break;
-            case 44: AlterConfigs(v, r, w, incremental: true); break;
+            case 44: IncrementalAlterConfigs(v, r, w); break;
         }
         return true;
     }

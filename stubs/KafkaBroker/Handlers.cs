@@ -167,19 +167,11 @@ public sealed partial class Broker
                 {
                     w.Int32(p.Index);
                     var log = FindPartition(t.Name, p.Index);
-                    long timestamp = -1, offset = -1;
-                    if (p.Timestamp == -1) offset = log?.EndOffset ?? -1;
-                    else if (p.Timestamp == -2) offset = 0;
-                    else if (log != null)
-                        foreach (var batch in log.Batches)
-                            if (RecordBatch.FirstAtOrAfter(batch.Data, p.Timestamp) is { } hit)
-                            {
-                                (offset, timestamp) = (batch.BaseOffset + hit.Delta, hit.Timestamp);
-                                break;
-                            }
+                    // Only the latest (-1) and earliest (-2) offsets; no search by time.
+                    long offset = p.Timestamp == -1 ? log?.EndOffset ?? -1 : p.Timestamp == -2 && log != null ? 0 : -1;
                     w.Int16(log is null ? ErrorCode.UnknownTopicOrPartition : ErrorCode.None);
-                    w.Int64(log is null ? -1 : timestamp);
-                    w.Int64(log is null ? -1 : offset);
+                    w.Int64(-1); // timestamp
+                    w.Int64(offset);
                 });
             });
         }
@@ -362,11 +354,11 @@ public sealed partial class Broker
         }
     }
 
-    /// <summary>AlterConfigs (replaces a topic's config set) and IncrementalAlterConfigs (SET/DELETE/APPEND/SUBTRACT).</summary>
-    private void AlterConfigs(short v, KafkaReader r, KafkaWriter w, bool incremental)
+    /// <summary>IncrementalAlterConfigs: SET and DELETE of topic configs.</summary>
+    private void IncrementalAlterConfigs(short v, KafkaReader r, KafkaWriter w)
     {
         var resources = r.Array(r => (Type: r.Int8(), Name: r.String(),
-            Configs: r.Array(r => (Name: r.String(), Op: incremental ? r.Int8() : (sbyte)0, Value: r.NullableString()))));
+            Configs: r.Array(r => (Name: r.String(), Op: r.Int8(), Value: r.NullableString()))));
         bool validateOnly = r.Bool();
         w.Int32(0); // throttle_time_ms
         lock (_lock)
@@ -379,19 +371,14 @@ public sealed partial class Broker
                     (error, message) = (ErrorCode.UnknownTopicOrPartition, $"Topic '{res.Name}' does not exist.");
                 else
                 {
-                    var configs = incremental ? new Dictionary<string, string>(t.Configs) : [];
+                    var configs = new Dictionary<string, string>(t.Configs);
                     foreach (var c in res.Configs)
                     {
-                        var list = (ConfigValue(t, c.Name) ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
-                        var items = (c.Value ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries);
                         switch (c.Op)
                         {
                             case 0 when c.Value != null: configs[c.Name] = c.Value; break;
-                            case 0: if (incremental) (error, message) = (ErrorCode.InvalidRequest, $"No value to set for {c.Name}."); break;
                             case 1: configs.Remove(c.Name); break;
-                            case 2: configs[c.Name] = string.Join(',', list.Concat(items.Except(list))); break;
-                            case 3: configs[c.Name] = string.Join(',', list.Except(items)); break;
-                            default: (error, message) = (ErrorCode.InvalidRequest, $"Unknown config operation {c.Op}."); break;
+                            default: (error, message) = (ErrorCode.InvalidRequest, $"Unsupported config operation {c.Op} for {c.Name}."); break;
                         }
                         if (configs.TryGetValue(c.Name, out var value) && ValidateConfig(c.Name, value) is { } invalid)
                             (error, message) = (ErrorCode.InvalidConfig, invalid);

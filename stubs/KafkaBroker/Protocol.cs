@@ -144,44 +144,5 @@ internal static class RecordBatch
     }
 
     public static int LastOffsetDelta(byte[] b) => BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(23));
-    public static long BaseTimestamp(byte[] b) => BinaryPrimitives.ReadInt64BigEndian(b.AsSpan(27));
-    public static long MaxTimestamp(byte[] b) => BinaryPrimitives.ReadInt64BigEndian(b.AsSpan(35));
     public static void SetBaseOffset(byte[] b, long offset) => BinaryPrimitives.WriteInt64BigEndian(b, offset);
-
-    /// <summary>
-    /// Offset delta and timestamp of the first record whose timestamp is at least <paramref name="timestamp"/>,
-    /// decoding the uncompressed records of the batch; for a compressed batch, its first record (batch precision).
-    /// </summary>
-    public static (int Delta, long Timestamp)? FirstAtOrAfter(byte[] b, long timestamp)
-    {
-        if (MaxTimestamp(b) < timestamp) return null;
-        short attributes = BinaryPrimitives.ReadInt16BigEndian(b.AsSpan(21));
-        if ((attributes & 0x7) != 0) return (0, BaseTimestamp(b));
-        long baseTs = BaseTimestamp(b);
-        int pos = HeaderSize;
-        int count = BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(57));
-        for (int i = 0; i < count && pos < b.Length; i++)
-        {
-            long length = VarLong(b, ref pos);
-            int next = pos + (int)length;
-            pos++; // record attributes
-            long tsDelta = VarLong(b, ref pos);
-            long offsetDelta = VarLong(b, ref pos);
-            if (baseTs + tsDelta >= timestamp) return ((int)offsetDelta, baseTs + tsDelta);
-            pos = next;
-        }
-        return (0, BaseTimestamp(b));
-    }
-
-    private static long VarLong(byte[] b, ref int pos)
-    {
-        ulong raw = 0;
-        for (int shift = 0; shift < 64; shift += 7)
-        {
-            byte x = b[pos++];
-            raw |= (ulong)(x & 0x7F) << shift;
-            if ((x & 0x80) == 0) break;
-        }
-        return (long)(raw >> 1) ^ -(long)(raw & 1); // zig-zag
-    }
 }
