@@ -19,7 +19,6 @@ namespace Weltetor.Wildcat.Backend.Services;
 public class InMemoryLockManager(ILogger logger) : ILockManager
 {
     private readonly ConcurrentDictionary<Guid, SemaphoreSlim> _locks = new();
-    private readonly ConcurrentDictionary<Guid, string> _names = new();
 
     public async Task<ILock> TryLockAsync(Guid lockId, CancellationToken cancellationToken = default)
     {
@@ -36,7 +35,6 @@ public class InMemoryLockManager(ILogger logger) : ILockManager
 
     public void RegisterLockName(Guid lockId, string name)
     {
-        _names[lockId] = name;
         logger.Debug("Lock {LockId} is named {LockName}", lockId, name);
     }
 
