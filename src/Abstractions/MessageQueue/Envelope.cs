@@ -65,8 +65,9 @@ public class Envelope : IEnvelope
 
     public Version? Version => Version.TryParse(_payload.GetHeader("Version"), out var version) ? version : null;
 
-    public DateTime OriginalTime => DateTime.Parse(_payload.GetHeader("OriginalTime") ?? DateTime.MinValue.ToString("O"),
-        CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+    public DateTime OriginalTime => _payload.GetHeader("OriginalTime") is { } time
+        ? DateTime.Parse(time, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+        : DateTime.MinValue;
 
     public Guid? XCorrelationId => Guid.TryParse(_payload.GetHeader("XCorrelationId"), out var id) ? id : null;
 
