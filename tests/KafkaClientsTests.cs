@@ -72,10 +72,7 @@ public class KafkaClientsTests(BrokerFixture broker) : IClassFixture<BrokerFixtu
 
         await admin.DeleteTopic("orders");
         Assert.Empty(await admin.GetTopics(false));
-        // Confluent reports every failed delete as a DeleteTopicsException whose Error is
-        // Local_Partial (the topic's own error, here UnknownTopicOrPart, is in Results), which
-        // Admin only logs: a repeated delete, as in the migrations' delete-until-gone loop, passes.
-        await admin.DeleteTopic("unknown");
+        await Assert.ThrowsAsync<Confluent.Kafka.Admin.DeleteTopicsException>(() => admin.DeleteTopic("unknown"));
     }
 
     [Fact]
@@ -98,6 +95,10 @@ public class KafkaClientsTests(BrokerFixture broker) : IClassFixture<BrokerFixtu
             Assert.Equal(expected.GetData<QueueMigrationMetadata>().Single().MigrationName, envelope.GetData<QueueMigrationMetadata>().Single().MigrationName);
         }
 
+        consumer.SetAssign(new[] { new AssignPartition("orders", 0, AssignPositionType.Oldest) });
+        Assert.Equal(posted[0].Id, (await consumer.Consume(CancellationToken.None))!.Id);
+        consumer.SetAssign(new[] { new AssignPartition("orders", 0, AssignPositionType.Latest) });
+        Assert.Null(await consumer.Consume(CancellationToken.None));
         consumer.SetAssign(new[] { new AssignPartition("orders", 0, AssignPositionType.Set, 1) });
         Assert.Equal(posted[1].Id, (await consumer.Consume(CancellationToken.None))!.Id);
         // At the end of the partition, not after the block time (10 s).

@@ -102,9 +102,10 @@ public class Admin : IAdmin
         }
         catch (DeleteTopicsException e)
         {
-            // A Local_Partial error is only logged as a warning; every other delete error is
-            // rethrown.
-            if (e.Error.Code == ErrorCode.Local_Partial)
+            // Confluent reports every failed delete as Local_Partial, with each topic's own error
+            // in Results. Only a partial delete, where some topic was deleted, is logged as a
+            // warning; every other delete error is rethrown.
+            if (e.Error.Code == ErrorCode.Local_Partial && e.Results.Any(i => !i.Error.IsError))
             {
                 _logger.Warning("Kafka topic exists: {Reason}", e.Error.Reason);
             }
@@ -138,14 +139,12 @@ public class Admin : IAdmin
     public async Task<IReadOnlyCollection<ITopic>> GetTopics(bool includeOffsets)
     {
         var metadata = await _admin.GetMetadata();
-        Kafka.Clients.Consumer? offsetConsumer = null;
-        if (includeOffsets)
-        {
-            // A separate consumer is created only to read watermark offsets, and only when offsets
-            // are requested.
-            offsetConsumer = new Kafka.Clients.Consumer(_settings,
-                _logger);
-        }
+        // A separate consumer is created only to read watermark offsets, and only when offsets
+        // are requested; it is disposed when the method returns.
+        using Kafka.Clients.Consumer? offsetConsumer = includeOffsets
+            ? new Kafka.Clients.Consumer(_settings,
+                _logger)
+            : null;
 
 
         var result = new List<ITopic>();

@@ -88,13 +88,13 @@ public class Consumer : IConsumer
             {
                 (long lowOffset, long highOffset) = _consumer.GetOffsets(name, i.Partition,
                     _kafkaClientSettings.Timeout ?? TimeSpan.FromSeconds(20));
-                return new Kafka.Dtos.TopicPartitionOffset(name, i.Partition, lowOffset);
+                return new Kafka.Dtos.TopicPartitionOffset(name, i.Partition, highOffset);
             }
             else if (i.AssignType == AssignPositionType.Oldest)
             {
                 (long lowOffset, long highOffset) = _consumer.GetOffsets(name, i.Partition,
                     _kafkaClientSettings.Timeout ?? TimeSpan.FromSeconds(20));
-                return new Kafka.Dtos.TopicPartitionOffset(name, i.Partition, highOffset);
+                return new Kafka.Dtos.TopicPartitionOffset(name, i.Partition, lowOffset);
             }
 
             // Any other assign type is passed on as an invalid special offset with position 0.
