@@ -29,6 +29,8 @@ public class FailingOrder : Order;
 
 public class VersionedOrder : Order;
 
+public class NewerVersionedOrder : Order;
+
 public class BlockedOrder : Order;
 
 /// <summary>
@@ -46,6 +48,7 @@ public class RecordingConsumerService : IMessageQueueConsumerService
         {
             nameof(FailingOrder) => throw new InvalidOperationException("fails"),
             nameof(VersionedOrder) => throw new VersionException(new Version(1, 0), new Version(2, 0)),
+            nameof(NewerVersionedOrder) => throw new VersionException(new Version(3, 0), new Version(2, 0)),
             _ => Task.FromResult(true)
         };
     }
@@ -153,6 +156,16 @@ public class ProgramTests(ProgramFixture program) : IClassFixture<ProgramFixture
     public async Task Migrations_create_the_topics_record_them_run_locked_first_and_skip_them_when_up_to_date()
     {
         var prefix = $"m{Guid.NewGuid():N}"[..9] + "_";
+        var settings = program.Broker.Settings();
+        settings.TopicPrefix = prefix;
+        using var factory = BrokerFixture.Factory(settings);
+        using var admin = factory.CreateNewAdmin();
+        // A history record without items is skipped.
+        await admin.CreateTopic(new MessageQueueTopicSettings { Name = "meta_migrations", Partitions = 1 });
+        var messageBox = BrokerFixture.MessageBox(settings, factory);
+        messageBox.PostMessage("meta_migrations", EventTypes.MessageQueueMigrationHistory, Array.Empty<IMessageQueueDto>());
+        await (await messageBox.Send(CancellationToken.None))!.WaitForCompletion(CancellationToken.None);
+
         for (var run = 1; run <= 2; run++)
         {
             using var host = program.Broker.BuildHost(prefix);
@@ -162,10 +175,6 @@ public class ProgramTests(ProgramFixture program) : IClassFixture<ProgramFixture
         }
 
         Assert.All(TestDataMigration.Runs.Where(i => i.Prefix == prefix), i => Assert.True(i.TopicsExisted));
-        var settings = program.Broker.Settings();
-        settings.TopicPrefix = prefix;
-        using var factory = BrokerFixture.Factory(settings);
-        using var admin = factory.CreateNewAdmin();
         var topics = (await admin.GetTopics(false)).ToDictionary(i => i.Name, i => i.Partitions.Count);
         Assert.Equal((3, 1, 1), (topics["orders"], topics["customers"], topics["meta_migrations"]));
         var config = await admin.GetTopicConfig("customers");
@@ -175,7 +184,7 @@ public class ProgramTests(ProgramFixture program) : IClassFixture<ProgramFixture
         consumer.SetAssign(new[] { new AssignPartition("meta_migrations", 0, AssignPositionType.Absulute) });
         var history = new List<QueueMigrationMetadata>();
         while (await consumer.Consume(CancellationToken.None) is { } message)
-            history.Add(message.GetData<QueueMigrationMetadata>().Single());
+            history.AddRange(message.GetData<QueueMigrationMetadata>());
         // The second run found both topics up to date and recorded nothing more.
         var marker = program.Get<IHostEnvironment>().ApplicationName + "_MessageQueueMigrationService";
         Assert.Equal(new[] { marker, "Topic_customers", "Topic_orders" }.Order(),
@@ -237,16 +246,17 @@ public class ProgramTests(ProgramFixture program) : IClassFixture<ProgramFixture
     }
 
     [Fact]
-    public async Task A_failing_retry_raises_Tries_while_old_and_version_failures_are_removed()
+    public async Task A_failing_or_newer_version_retry_raises_Tries_while_old_and_older_version_failures_are_removed()
     {
         var failing = program.Store(new FailingOrder(), DateTime.UtcNow);
+        var newer = program.Store(new NewerVersionedOrder(), DateTime.UtcNow);
         var old = program.Store(new Order(), DateTime.UtcNow.AddDays(-31));
         var versioned = program.Store(new VersionedOrder(), DateTime.UtcNow);
         program.Get<FailboxIdleObject>().Interrupt();
 
         var failboxes = program.Get<InMemoryFailboxStore>().Failboxes;
-        await BrokerFixture.WaitUntil(() => failing.Tries == 1 && !failboxes.ContainsKey(old.Id) && !failboxes.ContainsKey(versioned.Id));
-        Assert.True(failboxes.ContainsKey(failing.Id));
+        await BrokerFixture.WaitUntil(() => failing.Tries == 1 && newer.Tries == 1 && !failboxes.ContainsKey(old.Id) && !failboxes.ContainsKey(versioned.Id));
+        Assert.True(failboxes.ContainsKey(failing.Id) && failboxes.ContainsKey(newer.Id));
         Assert.Contains("fails", failing.Exception);
         Assert.Empty(HandledOf(old.Id));
         Assert.Single(HandledOf(versioned.Id));

@@ -218,9 +218,9 @@ public class FailboxHostedService(
                                             // In that case just delete this message, as it's not necessary to rebuild my state again.
                                             if (customException is VersionException versionException)
                                             {
-                                                // A higher received version is logged as Error and a
-                                                // lower one as Warning, but both are removed without
-                                                // retry.
+                                                // A higher received version is logged as Error and
+                                                // retried, as an earlier message is still missing; a
+                                                // lower one is logged as Warning and removed.
                                                 if (versionException.ReceivedVersion > versionException.ExpectedVersion)
                                                 {
                                                     _logger.Error("Process failbox envelope from topic {Topic} with type {Type} and event {Event} and with version {ReceivedVersion} is higher than expected {ExpectedVersion}.", envelope.Topic, envelope.TypeName, envelope.Type.ToString(), versionException.ReceivedVersion.ToString(), versionException.ExpectedVersion.ToString());
@@ -228,10 +228,10 @@ public class FailboxHostedService(
                                                 else
                                                 {
                                                     _logger.Warning("Process failbox envelope from topic {Topic} with type {Type} and event {Event} and with version {ReceivedVersion} is lower than expected {ExpectedVersion}.", envelope.Topic, envelope.TypeName, envelope.Type.ToString(), versionException.ReceivedVersion.ToString(), versionException.ExpectedVersion.ToString());
-                                                }
 
-                                                // No need to try again on a version mismatch.
-                                                tryAgain = false;
+                                                    // No need to try again on an older version.
+                                                    tryAgain = false;
+                                                }
                                             }
                                             else
                                             {

@@ -47,6 +47,7 @@ namespace Weltetor.Wildcat.MessageQueue.Failboxes
                 sleepTime = TimeSpan.FromHours(1);
             }
 
+            CancellationTokenSource? cancellationTokenSource = null;
             try
             {
                 lock (_syncRoot)
@@ -58,7 +59,7 @@ namespace Weltetor.Wildcat.MessageQueue.Failboxes
                             "Cancellationtokensource isnt null in ProducerIdleObject when it should be.");
                     }
 
-                    _cancellationTokenSource = new CancellationTokenSource();
+                    _cancellationTokenSource = cancellationTokenSource = new CancellationTokenSource();
                 }
 
                 // The wait ends on whichever comes first: Interrupt or the caller's token.
@@ -75,12 +76,16 @@ namespace Weltetor.Wildcat.MessageQueue.Failboxes
             }
             finally
             {
-                // The source is cleared in the finally block so the next Idle call can start, even
-                // after an exception.
+                // The source this call created is cleared in the finally block so the next Idle call
+                // can start, even after an exception; a call that threw above leaves the running
+                // wait's source in place.
                 lock (_syncRoot)
                 {
-                    _cancellationTokenSource?.Dispose();
-                    _cancellationTokenSource = null;
+                    if (_cancellationTokenSource == cancellationTokenSource)
+                    {
+                        _cancellationTokenSource?.Dispose();
+                        _cancellationTokenSource = null;
+                    }
                 }
             }
         }

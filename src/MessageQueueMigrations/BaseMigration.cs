@@ -57,14 +57,14 @@ public abstract class BaseMigration
     
     protected bool IsTopicUpToDate(MessageQueueTopicSettings messageQueueSettings, QueueMigrationMetadata previousData)
     {
-        // With no recorded version the topic always counts as outdated. A null TopicVersion in
-        // settings also makes the comparison false.
+        // With no recorded version the topic always counts as outdated. A recorded topic without
+        // a TopicVersion in settings counts as up to date.
         if (previousData?.Version is null)
         {
             return false;
         }
 
-        return previousData.Version >= messageQueueSettings?.TopicVersion;
+        return messageQueueSettings?.TopicVersion is null || previousData.Version >= messageQueueSettings.TopicVersion;
     }
     
     protected MessageQueueTopicSettings GetTopicSpecificSettings(string topicName, MessageQueueTopicSettings messageQueueSettings)

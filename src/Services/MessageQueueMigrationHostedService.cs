@@ -364,9 +364,11 @@ namespace Weltetor.Wildcat.MessageQueue.Services
             // A null message ends the loop, so every record that can be read is loaded before any
             // step runs.
             while (msg != null) {
-                // Only the first item of each message is kept; a message with no items adds a null
-                // entry.
-                queueMigrationMetadatas.Add(msg.GetData<QueueMigrationMetadata>().FirstOrDefault()!);
+                // Only the first item of each message is kept; a message with no items adds nothing.
+                var queueMigrationMetadata = msg.GetData<QueueMigrationMetadata>().FirstOrDefault();
+                if (queueMigrationMetadata != null) {
+                    queueMigrationMetadatas.Add(queueMigrationMetadata);
+                }
                 msg = await consumer.Consume(cancellationToken);
             }
 
