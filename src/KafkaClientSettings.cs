@@ -73,7 +73,7 @@ public class KafkaClientSettings : IKafkaClientSettings, IMessageQueueSettings
     /// <summary>
     /// Gets or sets the producer's unique Guid.
     /// </summary>
-    public Guid ProducerId { get; set; } = default!;
+    public Guid ProducerId { get; set; }
 
     /// <summary>
     /// What prefix to use when production topics, usefull when multiple enviroments is connected to the same Kafka instance.

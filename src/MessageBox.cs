@@ -157,9 +157,9 @@ public class MessageBox : IMessageBox, IMessageQueueBatch
         {
             if (_envelopes.TryDequeue(out var e))
             {
-                // A payload that is not a MessagePayload becomes null here, so a null result does
-                // not always mean the queue was empty.
-                return Task.FromResult(e.GetPayload()! as MessagePayload);
+                // An envelope without a payload gives null here, so a null result does not always
+                // mean the queue was empty.
+                return Task.FromResult(e.GetPayload());
             }
         }
 

@@ -4,7 +4,6 @@ using Weltetor.Wildcat.Kafka;
 using Microsoft.Extensions.Options;
 using Serilog;
 using Confluent.Kafka;
-using ITopicPartitionOffset = Weltetor.Wildcat.Kafka.ITopicPartitionOffset;
 
 namespace Weltetor.Wildcat.MessageQueue.Clients;
 
@@ -99,7 +98,7 @@ public class Consumer : IConsumer
 
             // Any other assign type is passed on as an invalid special offset with position 0.
             return new Kafka.Dtos.TopicPartitionOffset(name, i.Partition, 0, SpecialOffset.Invalid);
-        }).Cast<ITopicPartitionOffset>().ToList();
+        }).ToList();
 
         _consumer.SetAssignment(result);
     }
