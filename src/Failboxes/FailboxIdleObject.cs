@@ -90,7 +90,7 @@ namespace Weltetor.Wildcat.MessageQueue.Failboxes
             }
         }
 
-        protected virtual void Dispose(bool finalize)
+        protected virtual void Dispose(bool disposing)
         {
             // Dispose interrupts any running Idle before it releases the source.
             Interrupt();

@@ -121,7 +121,7 @@ namespace Weltetor.Wildcat.MessageQueue.Services
             cancellationToken = linkedTokenSource.Token;
             List<Type>? migrationHandlerTypes = null;
             LinkedList<IQueueMigration> queueMigrations = new LinkedList<IQueueMigration>();
-            Stopwatch migrationTimmer = Stopwatch.StartNew();
+            Stopwatch migrationTimer = Stopwatch.StartNew();
             Exception? error = null;
             try {
                 var kafkaClientSettings = await _messageQueueMigrationService.StartMigrationAsync(cancellationToken) as KafkaClientSettings;
@@ -164,22 +164,22 @@ namespace Weltetor.Wildcat.MessageQueue.Services
                     // gives seven days.
                     defaultMessageQueueTopicSettings.RetentionTime = kafkaClientSettings.DefaultSettings.RetensionMilliseconds > 0 ? TimeSpan.FromMilliseconds(kafkaClientSettings.DefaultSettings.RetensionMilliseconds) : TimeSpan.Zero;
                     defaultMessageQueueTopicSettings.TopicVersion = new Version(kafkaClientSettings.DefaultSettings.Version);
-                    var def = new List<MessageQueueTopicSettings>();
+                    var topicSettings = new List<MessageQueueTopicSettings>();
                     if (kafkaClientSettings.TopicSettings != null && kafkaClientSettings.TopicSettings.Any()) {
-                        foreach (var mi in kafkaClientSettings.TopicSettings) {
-                            def.Add(new MessageQueueTopicSettings {
-                                Name = mi.Key,
-                                Partitions = Math.Max(mi.Value.Partitions, 1),
-                                RetationBytes = mi.Value.MaxRetensionBytes,
-                                RetentionTime = (mi.Value.RetensionMilliseconds > 0 ? TimeSpan.FromMilliseconds(mi.Value.RetensionMilliseconds) : TimeSpan.Zero),
+                        foreach (var topicSetting in kafkaClientSettings.TopicSettings) {
+                            topicSettings.Add(new MessageQueueTopicSettings {
+                                Name = topicSetting.Key,
+                                Partitions = Math.Max(topicSetting.Value.Partitions, 1),
+                                RetationBytes = topicSetting.Value.MaxRetensionBytes,
+                                RetentionTime = (topicSetting.Value.RetensionMilliseconds > 0 ? TimeSpan.FromMilliseconds(topicSetting.Value.RetensionMilliseconds) : TimeSpan.Zero),
                                 TopicSettings = null,
-                                TopicVersion = new Version(mi.Value.Version)
+                                TopicVersion = new Version(topicSetting.Value.Version)
                             });
                         }
                     }
                     // Per-topic overrides go in a nested list on the default settings, so a
                     // migration receives the defaults and the overrides as one object.
-                    defaultMessageQueueTopicSettings.TopicSettings = def;
+                    defaultMessageQueueTopicSettings.TopicSettings = topicSettings;
                 }
                 using (var admin = _messageQueueFactory.CreateNewAdmin())
                 using (var consumer = _messageQueueFactory.CreateNewConsumer())
@@ -265,8 +265,8 @@ namespace Weltetor.Wildcat.MessageQueue.Services
                 }
 
 
-                migrationTimmer.Stop();
-                _logger.Information("Message queue migration cycle finished in {Elapsed}", migrationTimmer.Elapsed);
+                migrationTimer.Stop();
+                _logger.Information("Message queue migration cycle finished in {Elapsed}", migrationTimer.Elapsed);
             }
         }
 
@@ -286,7 +286,7 @@ namespace Weltetor.Wildcat.MessageQueue.Services
             try {
                 var messageBox = _messageQueueMigrationService.BuildMigrationMessageBox(migration);
                 var startTimestamp = DateTime.UtcNow;
-                Stopwatch st = Stopwatch.StartNew();
+                Stopwatch stopwatch = Stopwatch.StartNew();
                 // The step receives the last history record with its own name, or null if it has
                 // never run.
                 var result = await migration.ExecuteAsync(messageQueueTopicSettings, meta.LastOrDefault(i => i.MigrationName == migration.Name), messageBox, admin, cancellationToken);
@@ -296,21 +296,21 @@ namespace Weltetor.Wildcat.MessageQueue.Services
                 if (sendResult != null) { 
                     await sendResult.WaitForCompletion(cancellationToken);
                 }
-                st.Stop();
+                stopwatch.Stop();
                 // A null result means the step is not recorded in the history, so its record stays
                 // as it was.
                 if (result != null) {
                     result.StartTimestampUtc = startTimestamp;
                     result.MigrationName = migration.Name;
-                    result.TimeTaken = st.Elapsed;
+                    result.TimeTaken = stopwatch.Elapsed;
                     // The version comes from the result if set, then from the settings'
                     // TopicVersion, then 1.0.
                     result.Version = result.Version ?? messageQueueTopicSettings?.TopicVersion ?? new Version(1, 0);
-                    _logger.Information("Finished and Stored MessageQueueMigration; {MigrationName} {MigrationTime}", migration.Name, st.Elapsed);
+                    _logger.Information("Finished and Stored MessageQueueMigration; {MigrationName} {MigrationTime}", migration.Name, stopwatch.Elapsed);
                     await AddToMigrationHistory(messageBox, result, cancellationToken);
                 }
                 else {
-                    _logger.Information("Finished MessageQueueMigration; {MigrationName} {MigrationTime}", migration.Name, st.Elapsed);
+                    _logger.Information("Finished MessageQueueMigration; {MigrationName} {MigrationTime}", migration.Name, stopwatch.Elapsed);
                 }
             }
             catch (Exception e) {
@@ -325,9 +325,9 @@ namespace Weltetor.Wildcat.MessageQueue.Services
             if (error == null) {
                 // A finished migration is removed from the shared list, so the clean-up in
                 // DoMigrationsAsync does not dispose it a second time.
-                var remmig = queueMigrations.Single(i => i.Name == migration.Name);
-                queueMigrations.Remove(remmig);
-                remmig.ToDisposeWhenDone?.Dispose();
+                var finishedMigration = queueMigrations.Single(i => i.Name == migration.Name);
+                queueMigrations.Remove(finishedMigration);
+                finishedMigration.ToDisposeWhenDone?.Dispose();
             }
         }
 
